@@ -36,19 +36,19 @@ static class Compresor {
 			RasterOptimizer.Candidato candidato = RasterOptimizer.Buscar(temporal, entrada, info.Length, motor);
 			if (candidato == null) return null;
 
-			string basePath = Path.GetFileNameWithoutExtension(origen) + "-optimizado";
-			string extencionSalida = Path.GetExtension(candidato.Ruta);
-			string destino = Path.Combine(carpeta, basePath + extencionSalida);
+			string nombreBase = Path.GetFileNameWithoutExtension(origen) + "-optimizado";
+			string extensionSalida = Path.GetExtension(candidato.Ruta);
+			string destino = Path.Combine(carpeta, nombreBase + extensionSalida);
 			int numero = 2;
-			while (File.Exists(destino)) destino = Path.Combine(carpeta, basePath + "-" + numero++ + extencionSalida);
+			while (File.Exists(destino)) destino = Path.Combine(carpeta, nombreBase + "-" + numero++ + extensionSalida);
 			// The file is written under a hidden temporary name in the target folder and then
 			// moved into place. This keeps a partly copied file from ever appearing under the
 			// final name. File.Move throws if destino was created after the existence check.
-			string compartida = Path.Combine(carpeta, "." + Guid.NewGuid().ToString("N") + ".tmp");
+			string oculta = Path.Combine(carpeta, "." + Guid.NewGuid().ToString("N") + ".tmp");
 			try {
-				File.Copy(candidato.Ruta, compartida);
-				File.Move(compartida, destino);
-			} finally { File.Delete(compartida); }
+				File.Copy(candidato.Ruta, oculta);
+				File.Move(oculta, destino);
+			} finally { File.Delete(oculta); }
 			return new Resultado { Ruta = destino, Antes = info.Length, Despues = candidato.Bytes, Progresivo = candidato.Progresivo };
 		} finally {
 			// Cleanup failures are swallowed so they cannot replace the result or the exception
