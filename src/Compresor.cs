@@ -65,7 +65,7 @@ static class Compresor {
 	internal static bool JpegIndividual(string archivo) {
 		using (var lector = new BufferedStream(File.OpenRead(archivo))) {
 			if (lector.ReadByte() != 0xFF || lector.ReadByte() != 0xD8) return false;
-			bool comprimida = false, ultimaCuadro = false;
+			bool comprimida = false, trasEscaneo = false;
 			for (;;) {
 				int valor = lector.ReadByte();
 				if (valor < 0 || (!comprimida && valor != 0xFF)) return false;
@@ -78,10 +78,10 @@ static class Compresor {
 				// A value of -1 (end of stream), a second SOI, or a stray restart marker outside a
 				// scan is rejected.
 				if (valor <= 0x00 || valor == 0xD8 || (valor >= 0xD0 && valor <= 0xD7)) return false;
-				if (ultimaCuadro && ((valor >= 0xE0 && valor <= 0xEF) || valor == 0xFE)) return false;
-				int altura = lector.ReadByte(), longitud = lector.ReadByte();
-				if (longitud < 0) return false;
-				int bytes = (altura << 8) + longitud;
+				if (trasEscaneo && ((valor >= 0xE0 && valor <= 0xEF) || valor == 0xFE)) return false;
+				int alto = lector.ReadByte(), bajo = lector.ReadByte();
+				if (bajo < 0) return false;
+				int bytes = (alto << 8) + bajo;
 				// The length field counts its own two bytes. For example, 0x0010 means 16, so 14
 				// payload bytes follow.
 				long siguiente = lector.Position + bytes - 2;
@@ -91,7 +91,7 @@ static class Compresor {
 				if (valor == 0xE2 && bytes >= 6 && lector.ReadByte() == 'M' && lector.ReadByte() == 'P' && lector.ReadByte() == 'F' && lector.ReadByte() == 0) return false;
 				lector.Position = siguiente;
 				comprimida = valor == 0xDA;
-				ultimaCuadro |= comprimida;
+				trasEscaneo |= comprimida;
 			}
 		}
 	}
