@@ -96,10 +96,10 @@ static class Compresor {
 		}
 	}
 
-	internal static string CodificarJpeg(string motor, string carpeta, string entrada, string nombre, bool progressive) {
+	internal static string CodificarJpeg(string motor, string carpeta, string entrada, string nombre, bool progresivo) {
 		var ajustes = new ProcessStartInfo {
 			FileName = motor, WorkingDirectory = carpeta, UseShellExecute = false, CreateNoWindow = true,
-			Arguments = "-copy all -optimize " + (progressive ? "-progressive " : "") + "-outfile \"" + nombre + "\" \"" + entrada + "\""
+			Arguments = "-copy all -optimize " + (progresivo ? "-progressive " : "") + "-outfile \"" + nombre + "\" \"" + entrada + "\""
 		};
 		using (Process proceso = Process.Start(ajustes)) {
 			// After Kill, the wait ensures the process has exited before the temporary folder is
