@@ -133,7 +133,7 @@ internal static class RasterOptimizer
         // TopLeft.
         if (datos.Length != 9 || datos[4] != info[4]
             || Orientacion(datos[5]) != Orientacion(info[5])
-            || !MismoGamma(datos[7], info[7], info[6])) return;
+            || !MismoGamma(info[7], datos[7], info[6])) return;
         foreach (string perfil in perfiles)
             if (!MismoPerfil(motor, carpeta, entrada, nombre, perfil)) return;
         if (Huella(motor, carpeta, nombre, animada) != huella) return;
